@@ -233,6 +233,9 @@ namespace NetCdfMSDataReader
             // Mass and intensity must pair one to one and together cover every point.
             if (massValuesLength != intensityValuesLength || massValuesLength != numberOfPoints)
                 throw new InvalidOperationException("The file is incorrectly formatted.");
+            // Every scan needs its acquisition time.
+            if (GetVariableLength(GetVariableId("scan_acquisition_time")) < numberOfScans)
+                throw new InvalidOperationException("The file is incorrectly formatted.");
         }
 
         /// <summary>

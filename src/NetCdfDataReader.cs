@@ -27,12 +27,20 @@ namespace NetCdfMSDataReader
 
         /// <summary>
         /// Any format problem surfaces here as InvalidOperationException, before the first scan is
-        /// read.
+        /// read, and the file is closed again.
         /// </summary>
         public NetCdfDataReader(FileInfo path)
         {
             fileName = path;
-            OpenFile();
+            try
+            {
+                OpenFile();
+            }
+            catch
+            {
+                CloseFile();
+                throw;
+            }
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -5,7 +6,6 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using NetCdfMSDataReader.Properties;
 using WcfRawDataReaderClient;
-using Binary = System.IDisposable;
 
 namespace NetCdfMSDataReader
 {
@@ -40,7 +40,7 @@ namespace NetCdfMSDataReader
             return paths.Select(f => (IDictionary<string, object>)ImportExportHelper.ImportedFile(f, string.Empty, new byte[0], null));
         }
 
-        public Binary CreateReader(string fileName, byte[] parameters)
+        public IDisposable CreateReader(string fileName, byte[] parameters)
         {
             // Format errors from the constructor propagate to the caller as
             // InvalidOperationException.
@@ -53,7 +53,7 @@ namespace NetCdfMSDataReader
             return reader;
         }
 
-        public IDictionary<string, object> ReadNextScan(Binary reader)
+        public IDictionary<string, object> ReadNextScan(IDisposable reader)
         {
             IDictionary<string, object> output = null;
 
@@ -68,12 +68,12 @@ namespace NetCdfMSDataReader
         /// <summary>
         /// No post-processing is done; data is returned unchanged.
         /// </summary>
-        public IDictionary<string, object> PostProcessMSMethods(Binary reader, IDictionary<string, object> data)
+        public IDictionary<string, object> PostProcessMSMethods(IDisposable reader, IDictionary<string, object> data)
         {
             return data;
         }
 
-        public IDictionary<string, object> PostProcessMsmsMethods(Binary reader, IDictionary<string, object> data)
+        public IDictionary<string, object> PostProcessMsmsMethods(IDisposable reader, IDictionary<string, object> data)
         {
             return data;
         }
@@ -81,7 +81,7 @@ namespace NetCdfMSDataReader
         /// <summary>
         /// Returns conversion warning message with IonizationMode, or empty element.
         /// </summary>
-        public XElement GetConversionDetails(Binary reader)
+        public XElement GetConversionDetails(IDisposable reader)
         {
             // Empty when the attribute is absent or holds only spaces, because of the trim in
             // CreateReader.

@@ -127,10 +127,10 @@ namespace NetCdfMSDataReader
 
         private int GetDimension(string dimensionName)
         {
-            var dimensionId = file.ncfile.getDimensions().get(dimensionName);
-            if (dimensionId == null)
+            var dimension = file.ncfile.getDimensions().get(dimensionName);
+            if (dimension == null)
                 throw new InvalidOperationException("The file is incorrectly formatted.");
-            return dimensionId.length;
+            return dimension.length;
         }
 
         private void CloseFile()
@@ -148,12 +148,12 @@ namespace NetCdfMSDataReader
             return (massEnd > massStart);
         }
 
-        private Variable GetVariableId(string variableName)
+        private Variable GetVariable(string variableName)
         {
-            var variableId = file.findVariable(variableName);
-            if (variableId == null)
+            var variable = file.findVariable(variableName);
+            if (variable == null)
                 throw new InvalidOperationException("The file is incorrectly formatted.");
-            return variableId;
+            return variable;
         }
 
         private Attribute GetGlobalAttribute(string attributeName, bool required)
@@ -164,18 +164,18 @@ namespace NetCdfMSDataReader
             return attribute;
         }
 
-        private static int GetVariableLength(MultiArray variableId)
+        private static int GetVariableLength(MultiArray variable)
         {
-            return (int)variableId.getSize();
+            return (int)variable.getSize();
         }
 
         private double[] ReadDoubleArray(string variableName)
         {
             try
             {
-                var variableId = GetVariableId(variableName);
-                var count = GetVariableLength(variableId);
-                var reader = variableId.read().getIndexIterator();
+                var variable = GetVariable(variableName);
+                var count = GetVariableLength(variable);
+                var reader = variable.read().getIndexIterator();
                 var data = new double[count];
                 for (var i = 0; i < data.Length; ++i)
                     data[i] = reader.getDoubleNext();
@@ -200,7 +200,7 @@ namespace NetCdfMSDataReader
             try
             {
                 var data = new float[count];
-                var reader = GetVariableId(variableName).read(new[] { start }, new[] { count }).getIndexIterator();
+                var reader = GetVariable(variableName).read(new[] { start }, new[] { count }).getIndexIterator();
                 for (var i = 0; i < data.Length; ++i)
                     data[i] = reader.getFloatNext();
                 return data;
@@ -217,7 +217,7 @@ namespace NetCdfMSDataReader
 
         private void ReadScanBounds()
         {
-            var scanIndex = GetVariableId("scan_index");
+            var scanIndex = GetVariable("scan_index");
             scanBounds = new NetCdfVariableScanBounds(scanIndex, numberOfPoints);
         }
 
@@ -236,13 +236,13 @@ namespace NetCdfMSDataReader
 
         private void CheckVariableLengths()
         {
-            var massValuesLength = GetVariableLength(GetVariableId("mass_values"));
-            var intensityValuesLength = GetVariableLength(GetVariableId("intensity_values"));
+            var massValuesLength = GetVariableLength(GetVariable("mass_values"));
+            var intensityValuesLength = GetVariableLength(GetVariable("intensity_values"));
             // Mass and intensity must pair one to one and together cover every point.
             if (massValuesLength != intensityValuesLength || massValuesLength != numberOfPoints)
                 throw new InvalidOperationException("The file is incorrectly formatted.");
             // Every scan needs its acquisition time.
-            if (GetVariableLength(GetVariableId("scan_acquisition_time")) < numberOfScans)
+            if (GetVariableLength(GetVariable("scan_acquisition_time")) < numberOfScans)
                 throw new InvalidOperationException("The file is incorrectly formatted.");
         }
 

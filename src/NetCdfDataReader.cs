@@ -1,10 +1,8 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using Nonlinear.RawDataReader.Interfaces;
 using ucar.ma2;
 using ucar.nc2;
-using Array = System.Array;
 using Attribute = ucar.nc2.Attribute;
 using IOException = System.IO.IOException;
 

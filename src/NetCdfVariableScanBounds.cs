@@ -1,4 +1,3 @@
-using ucar.ma2;
 using ucar.nc2;
 
 namespace NetCdfMSDataReader

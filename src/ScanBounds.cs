@@ -1,9 +1,4 @@
-using System;
 using System.Diagnostics.CodeAnalysis;
-using ucar.ma2;
-using ucar.nc2;
-using Attribute = ucar.nc2.Attribute;
-using System.Collections.Generic;
 
 namespace NetCdfMSDataReader
 {
